@@ -12,6 +12,7 @@ namespace TVPParmsJobs
         static void Main(string[] args)
         {
             TVPWithDataReader();
+            TVPWithDataTable();
         }
 
         public static void TVPWithDataTable()
@@ -56,8 +57,8 @@ namespace TVPParmsJobs
 
 
 
-            // Update runs InsertCommand once per added row, each time passing all of dtInsert.
-            adap.Update(dtInsert);
+            conn.Open();
+            adap.InsertCommand.ExecuteNonQuery();
         }
 
         
