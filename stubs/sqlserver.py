@@ -6,17 +6,22 @@ FOLDER = sys.argv[1]
 BATCHES = open(sys.path[0] + '/../sql/jobs.sql').read().split('\nGO\n')
 COLLATION = b'\x09\x04\xd0\x00\x34'
 
+
 def u16(data, at):
     return struct.unpack_from('<H', data, at)[0]
+
 
 def b_varchar(text):
     return bytes([len(text)]) + text.encode('utf-16-le')
 
+
 def nvarchar(text):
     return struct.pack('<H', len(text) * 2) + text.encode('utf-16-le')
 
+
 def done(token, count):
     return struct.pack('<BHHQ', token, 0x10, 0, count)
+
 
 def open_database(name):
     path = f'{FOLDER}/{name}.db'
@@ -28,6 +33,7 @@ def open_database(name):
         db.execute(re.sub(r'CREATE TYPE (\S+) AS TABLE', r'CREATE TABLE \1', batch))
     return db
 
+
 def run_batch(db, text):
     cursor = db.execute(re.sub(r'(?is)top\((\d+)\)(.*)', r'\2 limit \1', text))
     rows = cursor.fetchall()
@@ -37,6 +43,7 @@ def run_batch(db, text):
     for row in rows:
         answer += b'\xd1' + b''.join(b'\xff\xff' if v is None else nvarchar(str(v)) for v in row)
     return answer + done(0xFD, len(rows))
+
 
 def read_value(data, at, plp):
     if not plp:
@@ -51,16 +58,17 @@ def read_value(data, at, plp):
         value, at = value + data[at + 4:at + 4 + length], at + 4 + length
     return value.decode('utf-16-le'), at + 4
 
+
 def call(db, data, at):
     at += 4 + 2 * u16(data, at)
     at += 3 + 2 * data[at]
     for _ in range(3):
         at += 1 + 2 * data[at]
-    plp = []
-    for _ in range(u16(data, at)):
-        plp.append(data[at + 9:at + 11] == b'\xff\xff')
-        at += 15 + 2 * data[at + 16]
-    rows, at = [], at + 3
+    plp, at = [], at + 2
+    for _ in range(u16(data, at - 2)):
+        plp.append(data[at + 7:at + 9] == b'\xff\xff')
+        at += 15 + 2 * data[at + 14]
+    rows, at = [], at + 1
     while data[at] == 1:
         row, at = [], at + 1
         for column in plp:
@@ -73,6 +81,7 @@ def call(db, data, at):
     count = db.execute(body.replace('@' + parameter, 'temp.' + parameter)).rowcount
     db.execute(f'DROP TABLE temp.{parameter}')
     return done(0xFE, count)
+
 
 def serve(connection):
     db, data = None, b''
