@@ -18,10 +18,10 @@ namespace TVPParmsJobs
         public static void TVPWithDataTable()
         {
             // load datatable
-            SqlConnection conn = new SqlConnection(connStringTest);
+            using SqlConnection conn = new SqlConnection(connStringTest);
             // top(0) returns no rows but fills the table with the jobs schema, so new rows get
             // matching columns.
-            SqlDataAdapter adap = new SqlDataAdapter("select top(0) * from dbo.jobs", connStringPubs);
+            using SqlDataAdapter adap = new SqlDataAdapter("select top(0) * from dbo.jobs", connStringPubs);
 
             DataTable dt = new DataTable();
             adap.Fill(dt);
@@ -64,8 +64,8 @@ namespace TVPParmsJobs
         
         public static void TVPWithDataReader()
         {
-            SqlConnection conn1 = new SqlConnection(connStringPubs);
-            SqlConnection conn2 = new SqlConnection(connStringTest); 
+            using SqlConnection conn1 = new SqlConnection(connStringPubs);
+            using SqlConnection conn2 = new SqlConnection(connStringTest); 
             conn1.Open();
             conn2.Open();
 
@@ -76,7 +76,7 @@ namespace TVPParmsJobs
             "Select job_id, job_desc, max_lvl, min_lvl FROM dbo.Jobs WHERE job_id < 4;", conn1);
             // CloseConnection ties conn1's lifetime to the reader: closing rdr closes the source
             // connection.
-            SqlDataReader rdr = cmd1.ExecuteReader(CommandBehavior.CloseConnection);
+            using SqlDataReader rdr = cmd1.ExecuteReader(CommandBehavior.CloseConnection);
 
             // update with TVP
             SqlCommand cmd2 = new SqlCommand("dbo.InsertJobs", conn2);

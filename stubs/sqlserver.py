@@ -1,5 +1,6 @@
 # Stand-in for SQL Server: serves over TDS on 127.0.0.1:1433 what src/Program.cs sends, each
-# database being the sqlite3 file FOLDER/<name>.db. Run: python3 stubs/sqlserver.py FOLDER
+# database being the sqlite3 file FOLDER/<name>.db; prints the database of each login.
+# Run: python3 stubs/sqlserver.py FOLDER
 import os, re, socket, sqlite3, struct, sys, threading
 
 FOLDER = sys.argv[1]
@@ -24,6 +25,7 @@ def done(token, count):
 
 
 def open_database(name):
+    print(name)
     path = f'{FOLDER}/{name}.db'
     batches = [] if os.path.exists(path) else BATCHES[:-1]
     db = sqlite3.connect(':memory:', isolation_level=None)
